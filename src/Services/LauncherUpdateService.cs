@@ -11,8 +11,8 @@ public class LauncherUpdateService
     private readonly HttpClient _httpClient;
     private readonly Action<string, bool> _log;
     private readonly UpdateService _updateService;
-    private const string VersionUrl = "http://203.0.113.20/melriria/launcher/versionrw3.txt";
-    private const string DownloadUrl = "http://203.0.113.20/melriria/launcher/rw3.exe";
+    private static readonly string VersionUrl = $"{UserSettings.Load().LauncherUpdateUrl?.TrimEnd('/')}/versionrw3.txt";
+    private static readonly string DownloadUrl = $"{UserSettings.Load().LauncherUpdateUrl?.TrimEnd('/')}/rw3.exe";
 
     public LauncherUpdateService(HttpClient httpClient, UpdateService updateService, Action<string, bool> logAction)
     {

@@ -331,13 +331,18 @@ namespace BF2ModLauncher.UI
             // Background callbacks (services, anti-cheat task) log from other threads, so text is
             // posted to the UI thread.
             if (InvokeRequired) { BeginInvoke(new Action(() => LogMessage(message, writeToFile))); return; }
+            string line = $"[{DateTime.Now:HH:mm:ss}] {message}\n";
+            if (writeToFile) try { File.AppendAllText(Path.Combine(basePath, "launcher.log"), line); } catch (Exception) { }
             if (logTextBox == null) return;
-            logTextBox.AppendText($"[{DateTime.Now:HH:mm:ss}] {message}\n");
+            logTextBox.AppendText(line);
             logTextBox.ScrollToCaret();
         }
 
         protected override async void OnFormClosing(FormClosingEventArgs e)
         {
+            // Closing the window only hides the launcher to the tray; the tray's Exit and
+            // Application.Exit shut it down.
+            if (e.CloseReason == CloseReason.UserClosing && !exitRequested && !shutdownComplete) { e.Cancel = true; HideToTray(); return; }
             // Only the first close pass asks for confirmation; after shutdownComplete the replayed
             // Close() must not prompt again.
             if (isDownloading && !shutdownComplete)
