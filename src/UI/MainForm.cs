@@ -561,10 +561,12 @@ namespace BF2ModLauncher.UI
             if (tray?.ContextMenuStrip != null) { tray.ContextMenuStrip.Items[0].Text = Russian ? "Открыть RW" : "Open RW"; tray.ContextMenuStrip.Items[2].Text = Russian ? "Выход" : "Exit"; }
         }
 
-        private void HideToTray() { Hide(); ShowInTaskbar = false; }
+        // ShowInTaskbar is left alone: a hidden form has no taskbar button, and under Mono
+        // setting it recreates the window, which maps it again and replays Load and Shown.
+        private void HideToTray() { Hide(); }
         private void RestoreFromTray()
         {
-            ShowInTaskbar = true; Show(); WindowState = FormWindowState.Normal; Activate();
+            Show(); WindowState = FormWindowState.Normal; Activate();
         }
 
         /// <summary>
