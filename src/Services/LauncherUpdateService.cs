@@ -11,8 +11,9 @@ public class LauncherUpdateService
     private readonly HttpClient _httpClient;
     private readonly Action<string, bool> _log;
     private readonly UpdateService _updateService;
-    private static readonly string VersionUrl = $"{UserSettings.Load().LauncherUpdateUrl?.TrimEnd('/')}/versionrw3.txt";
-    private static readonly string DownloadUrl = $"{UserSettings.Load().LauncherUpdateUrl?.TrimEnd('/')}/rw3.exe";
+    private static readonly string UpdateFolder = UserSettings.Load().LauncherUpdateUrl?.TrimEnd('/') ?? "";
+    private static readonly string VersionUrl = UpdateFolder + "/versionrw3.txt";
+    private static readonly string DownloadUrl = UpdateFolder + "/rw3.exe";
 
     public LauncherUpdateService(HttpClient httpClient, UpdateService updateService, Action<string, bool> logAction)
     {

@@ -15,15 +15,20 @@ public class MainFormTests
         var window = form.Handle;
         form.Close();
         // A close that went on to shut down would finish within this time.
-        for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until;) Application.DoEvents();
+        Settle();
         Assert.False(form.IsDisposed);
         Assert.False(form.Visible);
         // A recreated window is mapped again, and its Load would rerun the launcher's start.
         Assert.Equal(window, form.Handle);
         var tray = (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
         tray.ContextMenuStrip.Items[0].PerformClick();
-        for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until;) Application.DoEvents();
+        Settle();
         Assert.True(form.Visible);
         Assert.Equal(1, loads);
+    }
+
+    private static void Settle()
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until;) Application.DoEvents();
     }
 }
