@@ -167,7 +167,10 @@ public class LauncherUpdateService
         string batchPath = Path.Combine(Path.GetTempPath(), "update_launcher.bat");
         string currentExePath = Application.ExecutablePath;
 
+        // cmd reads a batch file in the console code page, so the file has no byte-order mark and
+        // switches to UTF-8 before the first line that can hold a non-ASCII path.
         string script = $"@echo off\r\n" +
+                        $"chcp 65001 > nul\r\n" +
                         $"echo ========================================\r\n" +
                         $"echo    RW3 Launcher - Update\r\n" +
                         $"echo ========================================\r\n" +
@@ -192,7 +195,7 @@ public class LauncherUpdateService
                         $"echo Starting updated launcher...\r\n" +
                         $"start \"\" \"{currentExePath}\"\r\n";
 
-        await File.WriteAllTextAsync(batchPath, script, System.Text.Encoding.UTF8);
+        await File.WriteAllTextAsync(batchPath, script, new System.Text.UTF8Encoding(false));
 
         Process.Start(new ProcessStartInfo
         {

@@ -93,7 +93,13 @@ internal sealed class PeerDownloadService
                     // copy on disk.
                     if (!await MatchesAsync(PayloadPath(manager), manager.Torrent.Size, item.Key, ActivityToken))
                     {
-                        if (!await MatchesAsync(local!, manager.Torrent.Size, item.Key, ActivityToken)) continue;
+                        if (!await MatchesAsync(local!, manager.Torrent.Size, item.Key, ActivityToken))
+                        {
+                            // A redirect to a copy that no longer matches is dropped and the torrent
+                            // rechecked from its own file, or the tick would restart it as complete.
+                            if (seedSources.TryRemove(manager.Files[0].FullPath, out _)) { await manager.StopAsync(TimeSpan.Zero); await CheckHashAsync(manager); }
+                            continue;
+                        }
                         // The manager must be stopped before its file is redirected, because the
                         // piece writer reads seedSources.
                         await manager.StopAsync(TimeSpan.Zero);

@@ -110,7 +110,7 @@ namespace BF2ModLauncher.UI
                 {
                     if (!updateService.IsValidUrl(server.BaseUrl)) { server.IsAvailable = false; server.Speed = 0; continue; }
                     var sw = System.Diagnostics.Stopwatch.StartNew();
-                    var response = await httpClient.GetAsync(server.ManifestUrl, HttpCompletionOption.ResponseHeadersRead);
+                    using var response = await httpClient.GetAsync(server.ManifestUrl, HttpCompletionOption.ResponseHeadersRead);
                     if (response.IsSuccessStatusCode)
                     {
                         var data = await response.Content.ReadAsByteArrayAsync();

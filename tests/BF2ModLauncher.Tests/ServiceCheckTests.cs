@@ -31,6 +31,22 @@ public class LauncherUpdateServiceTests
         var missing = await Check(HttpStatusCode.NotFound, "");
         Assert.Equal((false, ""), (missing.has, missing.next));
     }
+
+    [Fact]
+    public async Task WritesTheSwapScriptInTheCodePageItSets()
+    {
+        var http = new HttpClient(new StubHandler(_ => StubHandler.Reply(HttpStatusCode.OK, new byte[4096])));
+        var service = new LauncherUpdateService(http, new UpdateService(http, new AppConfig(Path.GetTempPath()), (_, _) => { }), (_, _) => { });
+        string script = Path.Combine(Path.GetTempPath(), "update_launcher.bat"), exe = Path.Combine(Path.GetTempPath(), "rw3_update_9.9.exe");
+        File.Delete(script);
+        await service.DownloadAndInstall("9.9", new SyncProgress<DownloadProgress>(_ => { }));
+        var bytes = File.ReadAllBytes(script);
+        File.Delete(script); File.Delete(exe);
+        // cmd reads the lines before a chcp line in the console code page, so they must be ASCII.
+        int chcp = System.Text.Encoding.ASCII.GetString(bytes).IndexOf("\r\nchcp 65001 ", StringComparison.Ordinal);
+        Assert.True(chcp > 0 && bytes.Take(chcp).All(b => b < 0x80));
+        Assert.Contains($"copy /Y \"{exe}\" \"{Application.ExecutablePath}\"", System.Text.Encoding.UTF8.GetString(bytes));
+    }
 }
 
 public class GameServerMonitorTests
