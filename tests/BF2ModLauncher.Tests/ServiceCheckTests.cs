@@ -7,12 +7,16 @@ namespace BF2ModLauncher.Tests;
 
 public class LauncherUpdateServiceTests
 {
+    private static LauncherUpdateService Service(StubHandler handler)
+    {
+        var http = new HttpClient(handler);
+        return new LauncherUpdateService(http, new UpdateService(http, new AppConfig(Path.GetTempPath()), (_, _) => { }), (_, _) => { });
+    }
+
     private static async Task<(bool has, string current, string next, List<Uri> asked)> Check(HttpStatusCode status, string body)
     {
         var handler = new StubHandler(_ => StubHandler.Reply(status, body));
-        var http = new HttpClient(handler);
-        var service = new LauncherUpdateService(http, new UpdateService(http, new AppConfig(Path.GetTempPath()), (_, _) => { }), (_, _) => { });
-        var (has, current, next) = await service.CheckForUpdate();
+        var (has, current, next) = await Service(handler).CheckForUpdate();
         return (has, current, next, handler.Requests);
     }
 
@@ -35,8 +39,7 @@ public class LauncherUpdateServiceTests
     [Fact]
     public async Task WritesTheSwapScriptInTheCodePageItSets()
     {
-        var http = new HttpClient(new StubHandler(_ => StubHandler.Reply(HttpStatusCode.OK, new byte[4096])));
-        var service = new LauncherUpdateService(http, new UpdateService(http, new AppConfig(Path.GetTempPath()), (_, _) => { }), (_, _) => { });
+        var service = Service(new StubHandler(_ => StubHandler.Reply(HttpStatusCode.OK, new byte[4096])));
         string script = Path.Combine(Path.GetTempPath(), "update_launcher.bat"), exe = Path.Combine(Path.GetTempPath(), "rw3_update_9.9.exe");
         File.Delete(script);
         await service.DownloadAndInstall("9.9", new SyncProgress<DownloadProgress>(_ => { }));
