@@ -124,7 +124,7 @@ public class LauncherUpdateService
 
                     if (totalSize > 0L)
                     {
-                        int percent = (int)((float)downloaded / (float)totalSize * 100f);
+                        int percent = (int)((float)downloaded / totalSize * 100f);
                         double elapsedSec = stopwatch.Elapsed.TotalSeconds;
                         int speedKBps = elapsedSec > 0 ? (int)(downloaded / 1024.0 / elapsedSec) : 0;
                         progress.Report(new DownloadProgress
@@ -148,7 +148,7 @@ public class LauncherUpdateService
                 return;
             }
 
-            _log($"✅ Update verified: {(double)fileInfo.Length / 1024.0 / 1024.0:F1} MB", false);
+            _log($"✅ Update verified: {fileInfo.Length / 1024.0 / 1024.0:F1} MB", false);
             await CreateUpdateScript(tempPath);
             Application.Exit();
         }

@@ -109,7 +109,7 @@ namespace BF2ModLauncher.UI
                 try
                 {
                     if (!updateService.IsValidUrl(server.BaseUrl)) { server.IsAvailable = false; server.Speed = 0; continue; }
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     using var response = await httpClient.GetAsync(server.ManifestUrl, HttpCompletionOption.ResponseHeadersRead);
                     if (response.IsSuccessStatusCode)
                     {
@@ -418,11 +418,11 @@ namespace BF2ModLauncher.UI
         private bool exitRequested;
         private bool shutdownComplete;
         private bool shuttingDown;
-        private readonly GameServerMonitor gameMonitor = new(null);
+        private readonly GameServerMonitor gameMonitor = new();
         private readonly CancellationTokenSource monitorCancellation = new();
         private readonly System.Windows.Forms.Timer monitorTimer = new() { Interval = 20000 };
         private GameServerStatus[] gameStatuses = GameServerMonitor.Targets
-            .Select(t => new GameServerStatus(t, false, 0, 0, "—", "—", null)).ToArray();
+            .Select(t => new GameServerStatus(t, false)).ToArray();
         private readonly List<(Label Name, Label Status, Label Map, Label Address)> serverCards = new();
         private Label monitorHeading;
         private bool monitorBusy;
@@ -456,13 +456,13 @@ namespace BF2ModLauncher.UI
                 Dock = DockStyle.Fill,
                 AutoEllipsis = true,
                 Checked = settings.P2pEnabled,
-                Margin = System.Windows.Forms.Padding.Empty
+                Margin = Padding.Empty
             };
             peerStatus = new Label
             {
                 Dock = DockStyle.Fill,
                 AutoEllipsis = true,
-                Margin = System.Windows.Forms.Padding.Empty,
+                Margin = Padding.Empty,
                 TextAlign = ContentAlignment.MiddleLeft,
                 Text = "P2P: …"
             };
@@ -471,7 +471,7 @@ namespace BF2ModLauncher.UI
                 Dock = DockStyle.Fill,
                 AutoEllipsis = true,
                 Font = DarkTheme.SmallFont,
-                Margin = System.Windows.Forms.Padding.Empty
+                Margin = Padding.Empty
             };
             peerPanel.Controls.Add(sharingBox, 0, 0);
             peerPanel.Controls.Add(peerStatus, 0, 1);
@@ -642,7 +642,7 @@ namespace BF2ModLauncher.UI
             };
             content.Controls.Add(heading, 0, 0);
             monitorHeading = heading;
-            for (int i = 0; i < BF2ModLauncher.Services.GameServerMonitor.Targets.Length; i++)
+            for (int i = 0; i < GameServerMonitor.Targets.Length; i++)
             {
                 var card = new TableLayoutPanel
                 {
