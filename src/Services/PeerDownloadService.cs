@@ -267,17 +267,17 @@ internal sealed class PeerDownloadService
             }
             state = "downloading"; log?.Invoke("P2P: searching for peers and checking cached pieces...");
             await manager.StartAsync();
-            var sw = DateTime.UtcNow; double progress = -1;
+            var lastProgressAt = DateTime.UtcNow; double progress = -1;
             while (!manager.Complete)
             {
                 ct.ThrowIfCancellationRequested();
                 // While the caller pauses, the torrent is paused too. The stall timer is reset on
                 // resume so the pause is not counted as a stall.
-                if (isPaused?.Invoke() == true) { await manager.PauseAsync(); while (isPaused.Invoke() && enabled && !GameRunning()) await Task.Delay(200, ct); if (!enabled || GameRunning()) return false; await manager.StartAsync(); sw = DateTime.UtcNow; }
+                if (isPaused?.Invoke() == true) { await manager.PauseAsync(); while (isPaused.Invoke() && enabled && !GameRunning()) await Task.Delay(200, ct); if (!enabled || GameRunning()) return false; await manager.StartAsync(); lastProgressAt = DateTime.UtcNow; }
                 if (!enabled || GameRunning() || manager.State == TorrentState.Error) return false;
-                if (manager.Progress > progress) { progress = manager.Progress; sw = DateTime.UtcNow; }
+                if (manager.Progress > progress) { progress = manager.Progress; lastProgressAt = DateTime.UtcNow; }
                 // Giving up after 30 seconds without progress lets the caller fall back to HTTP.
-                if (DateTime.UtcNow - sw > TimeSpan.FromSeconds(30)) return false;
+                if (DateTime.UtcNow - lastProgressAt > TimeSpan.FromSeconds(30)) return false;
                 UpdateSnapshot(); await Task.Delay(500, ct);
             }
             ct.ThrowIfCancellationRequested();

@@ -43,7 +43,7 @@ namespace BF2ModLauncher.UI
         private Button languageButton;
         private ComboBox serverComboBox;
         private Panel logPanel;
-        private Button logToggleButton;
+        private Button openLogButton;
         private Button themeToggleButton;
         private readonly bool previewOnly;
 
@@ -914,14 +914,14 @@ namespace BF2ModLauncher.UI
             rightCol.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             rightCol.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
             rightCol.Controls.Add(BuildGameMonitorPanel(), 0, 0);
-            var tgRow = new FlowLayoutPanel { Dock = DockStyle.Fill, Margin = Padding.Empty };
+            var linkRow = new FlowLayoutPanel { Dock = DockStyle.Fill, Margin = Padding.Empty };
             telegramButton = ActionButton("Telegram"); telegramButton.Width = 118;
             telegramButton.Click += (_, _) => OpenLink("https://telegram.example/rw3-community");
             discordButton = ActionButton("Discord"); discordButton.Width = 110;
             discordButton.Click += (_, _) => OpenLink("https://discord.example/rw3-community");
-            tgRow.Controls.Add(telegramButton);
-            tgRow.Controls.Add(discordButton);
-            rightCol.Controls.Add(tgRow, 0, 1);
+            linkRow.Controls.Add(telegramButton);
+            linkRow.Controls.Add(discordButton);
+            rightCol.Controls.Add(linkRow, 0, 1);
             body.Controls.Add(rightCol, 1, 0);
 
             transferPanel = new Panel
@@ -1014,14 +1014,14 @@ namespace BF2ModLauncher.UI
             checkButton = ActionButton("", true);
             checkButton.Dock = DockStyle.Fill;
             checkButton.Click += async (_, _) => { optionsDialog?.Close(); if (!previewOnly) await CheckUpdates(); };
-            logToggleButton = ActionButton("");
-            logToggleButton.Dock = DockStyle.Fill;
-            logToggleButton.Click += (_, _) => ToggleLogPanel();
+            openLogButton = ActionButton("");
+            openLogButton.Dock = DockStyle.Fill;
+            openLogButton.Click += (_, _) => ShowLogWindow();
             grid.Controls.Add(peerPanelHost, 0, 0);
             grid.Controls.Add(sourceLabel, 0, 1);
             grid.Controls.Add(serverComboBox, 0, 2);
             grid.Controls.Add(checkButton, 0, 3);
-            grid.Controls.Add(logToggleButton, 0, 4);
+            grid.Controls.Add(openLogButton, 0, 4);
             optionsPanel.Controls.Add(grid);
 
             logPanel = new Panel { Dock = DockStyle.Fill };
@@ -1035,7 +1035,7 @@ namespace BF2ModLauncher.UI
         {
             sourceLabel.Text = Russian ? "ИСТОЧНИК ФАЙЛОВ МОДА" : "MOD DOWNLOAD SOURCE";
             checkButton.Text = GetResource("CheckForUpdates");
-            logToggleButton.Text = Russian ? "Открыть журнал" : "Open log";
+            openLogButton.Text = Russian ? "Открыть журнал" : "Open log";
         }
 
         private void ShowSettings()
@@ -1063,7 +1063,7 @@ namespace BF2ModLauncher.UI
             finally { dialog.Controls.Remove(optionsPanel); optionsDialog = null; }
         }
 
-        private void ToggleLogPanel()
+        private void ShowLogWindow()
         {
             // Open the journal as its own window above the launcher.
             using var dialog = new Form
@@ -1104,7 +1104,7 @@ namespace BF2ModLauncher.UI
             optionsPanel.BackColor = ThemeColors.Surface; DarkTheme.ApplyTheme(optionsPanel); DarkTheme.ApplyTheme(logPanel);
             sourceLabel.ForeColor = ThemeColors.TextSecondary;
             checkButton.BackColor = ThemeColors.AccentBlue;
-            logToggleButton.BackColor = ThemeColors.Surface; logToggleButton.ForeColor = ThemeColors.TextPrimary;
+            openLogButton.BackColor = ThemeColors.Surface; openLogButton.ForeColor = ThemeColors.TextPrimary;
             AttachPeerPanel(); RefreshTacticalStatus();
         }
 
